@@ -67,8 +67,9 @@ namespace FilesService.Demo
                             if (rangeFrom == "" && rangeTo != "")
                             {
                                 // This is a suffix range: "-500" on a 1000-byte file gives offset
-                                // 500 and count 500, the last 500 bytes.
-                                var end = long.Parse(rangeTo);
+                                // 500 and count 500, the last 500 bytes; a longer suffix gives the
+                                // whole file.
+                                var end = Math.Min(long.Parse(rangeTo), info.FileLength);
                                 offset = info.FileLength - end;
                                 count = end;
                             }
@@ -82,9 +83,10 @@ namespace FilesService.Demo
                             }
                             else if (rangeFrom != "" && rangeTo != "")
                             {
-                                // The end is inclusive, so "0-499" gives count 500.
+                                // The end is inclusive, so "0-499" gives count 500; an end past the
+                                // file stops at its last byte.
                                 var from = long.Parse(rangeFrom);
-                                var end = long.Parse(rangeTo);
+                                var end = Math.Min(long.Parse(rangeTo), info.FileLength - 1);
                                 offset = from;
                                 count = end - from + 1;
 
@@ -98,6 +100,9 @@ namespace FilesService.Demo
                         }
                     }
                 }
+
+                if (response.StatusCode == HttpStatusCode.PartialContent)
+                    response.Headers["Content-Range"] = "bytes " + offset + "-" + (offset + count - 1) + "/" + info.FileLength;
 
                 response.ContentType = "application/force-download";
                 // ContentLength must equal the bytes the reader yields, or the client sees a short

@@ -33,7 +33,7 @@ namespace FilesService.Demo.Tests
             File.Delete(Path.Combine(Folder, "gone.txt"));
         }
 
-        public (HttpStatusCode status, byte[] body) Get(string url, string range = null)
+        public (HttpStatusCode status, byte[] body, string contentRange) Get(string url, string range = null)
         {
             using (var client = new HttpClient())
             {
@@ -41,7 +41,7 @@ namespace FilesService.Demo.Tests
                 if (range != null)
                     request.Headers.TryAddWithoutValidation("Range", range);
                 var response = client.SendAsync(request).Result;
-                return (response.StatusCode, response.Content.ReadAsByteArrayAsync().Result);
+                return (response.StatusCode, response.Content.ReadAsByteArrayAsync().Result, response.Content.Headers.ContentRange?.ToString());
             }
         }
 
@@ -75,10 +75,13 @@ namespace FilesService.Demo.Tests
         [InlineData("bytes=900-", HttpStatusCode.PartialContent, 900, 100)]
         [InlineData("bytes=-100", HttpStatusCode.PartialContent, 900, 100)]
         [InlineData("bytes=-", HttpStatusCode.OK, 0, 1000)]
+        [InlineData("bytes=-2000", HttpStatusCode.PartialContent, 0, 1000)]
+        [InlineData("bytes=900-1999", HttpStatusCode.PartialContent, 900, 100)]
         public void DownloadFileStreamSendsTheRangeAsked(string range, HttpStatusCode status, int from, int count)
         {
-            var (code, body) = server.Get("DownloadFileStream?serverfile=a.bin&path=/docs", range);
+            var (code, body, contentRange) = server.Get("DownloadFileStream?serverfile=a.bin&path=/docs", range);
             Assert.Equal(status, code);
+            Assert.Equal(code == HttpStatusCode.PartialContent ? "bytes " + from + "-" + (from + count - 1) + "/1000" : null, contentRange);
             Assert.Equal(server.Data.Skip(from).Take(count), body);
         }
 
@@ -87,7 +90,7 @@ namespace FilesService.Demo.Tests
         [InlineData(100, 50, 50)]
         public void DownloadFileStreamOffsetSendsCountBytesFromOffset(int offset, int count, int expected)
         {
-            var (code, body) = server.Get("DownloadFileStreamOffset?serverfile=a.bin&path=/docs&offset=" + offset + "&count=" + count);
+            var (code, body, _) = server.Get("DownloadFileStreamOffset?serverfile=a.bin&path=/docs&offset=" + offset + "&count=" + count);
             Assert.Equal(HttpStatusCode.OK, code);
             Assert.Equal(server.Data.Skip(offset).Take(expected), body);
         }
@@ -98,7 +101,7 @@ namespace FilesService.Demo.Tests
         [InlineData("DownloadFileStreamOffset?serverfile=a.bin&path=/docs&offset=1000", "请求的断点超过了文件最大长度。")]
         public void RefusedRequestsAnswerAFault(string url, string message)
         {
-            var (code, body) = server.Get(url);
+            var (code, body, _) = server.Get(url);
             Assert.NotEqual(HttpStatusCode.OK, code);
             Assert.Contains(message, System.Text.Encoding.UTF8.GetString(body));
         }
