@@ -52,11 +52,11 @@ namespace FilesService.Demo.Tests
         }
     }
 
-    public class JobsTests : IClassFixture<Server>
+    public class FilesServiceTests : IClassFixture<Server>
     {
         private readonly Server server;
 
-        public JobsTests(Server server)
+        public FilesServiceTests(Server server)
         {
             this.server = server;
         }
@@ -81,7 +81,7 @@ namespace FilesService.Demo.Tests
         {
             var (code, body, contentRange) = server.Get("DownloadFileStream?serverfile=a.bin&path=/docs", range);
             Assert.Equal(status, code);
-            Assert.Equal(code == HttpStatusCode.PartialContent ? "bytes " + from + "-" + (from + count - 1) + "/1000" : null, contentRange);
+            Assert.Equal(code == HttpStatusCode.PartialContent ? "bytes " + from + "-" + (from + count - 1) + "/" + server.Data.Length : null, contentRange);
             Assert.Equal(server.Data.Skip(from).Take(count), body);
         }
 
